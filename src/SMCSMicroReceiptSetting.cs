@@ -1,0 +1,824 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing.Printing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Microsoft.Win32;
+
+namespace SMCSMicroReceipt
+{
+	public class SMCSMicroReceiptSetting
+	{
+		public SMCSMicroReceiptSetting.SMCSMicroReceiptResult GetMicroReceiptType(string printerName, out SMCSMicroReceiptSetting.SMCSMicroReceiptType type)
+		{
+			string text5;
+			string text4;
+			string text6;
+			bool flag;
+			bool flag2;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
+			int num;
+			type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.DISABLE;
+			// A Global named mutex serialises readers and writers across all sessions and
+			// processes. The rule that lets every user have full control allows processes running
+			// under other accounts to open and wait on it.
+			using (Mutex mutex = new Mutex(false, "Global\\SMCSMicroReceipt"))
+			{
+				MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+				MutexSecurity mutexSecurity = new MutexSecurity();
+				mutexSecurity.AddAccessRule(rule);
+				mutex.SetAccessControl(mutexSecurity);
+				bool flag3 = false;
+				try
+				{
+					// Waits at most 3 seconds and returns TIMEOUT instead of blocking. Any
+					// exception inside the try, including file, XML and conversion errors, is
+					// reported as MUTEX_ERROR.
+					flag3 = mutex.WaitOne(3000, false);
+					if (!flag3)
+					{
+						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.TIMEOUT;
+					}
+					else
+					{
+						smcsmicroReceiptResult = this.RegistryCheck(printerName, out text5, out text6, out flag, out flag2);
+						if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+						{
+							text4 = this.Analysis(text5, "smcsmr/update/type");
+							if (text4 == null)
+							{
+								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
+							}
+							else
+							{
+								// Convert.ToInt32 throws on non-numeric text; that surfaces as
+								// MUTEX_ERROR, not as a parameter error.
+								num = Convert.ToInt32(text4);
+								switch (num)
+								{
+								case 1:
+									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.INFORMATION_WITH_QRCODE;
+									break;
+								case 2:
+									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONLY_QRCODE;
+									break;
+								case 3:
+									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONDEMAND_INFORMATION_WITH_QRCODE;
+									break;
+								case 4:
+									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONDEMAND_ONLY_QRCODE;
+									break;
+								default:
+									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.DISABLE;
+									break;
+								}
+							}
+						}
+					}
+				}
+				catch (Exception)
+				{
+					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MUTEX_ERROR;
+				}
+				finally
+				{
+					// Release only when the wait succeeded, because releasing a mutex that is not
+					// owned throws.
+					if (flag3)
+					{
+						mutex.ReleaseMutex();
+					}
+				}
+			}
+			return smcsmicroReceiptResult;
+		}
+
+		public SMCSMicroReceiptSetting.SMCSMicroReceiptResult SetMicroReceiptType(string printerName, SMCSMicroReceiptSetting.SMCSMicroReceiptType type)
+		{
+			string text = "";
+			string text2 = "";
+			bool flag = false;
+			bool flag2 = false;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
+			using (Mutex mutex = new Mutex(false, "Global\\SMCSMicroReceipt"))
+			{
+				MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+				MutexSecurity mutexSecurity = new MutexSecurity();
+				mutexSecurity.AddAccessRule(rule);
+				mutex.SetAccessControl(mutexSecurity);
+				bool flag3 = false;
+				try
+				{
+					flag3 = mutex.WaitOne(3000, false);
+					if (!flag3)
+					{
+						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.TIMEOUT;
+					}
+					else
+					{
+						smcsmicroReceiptResult = this.RegistryCheck(printerName, out text, out text2, out flag, out flag2);
+						if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+						{
+							SMCSMicroReceiptSetting.SMCSMicroReceiptType smcsmicroReceiptType = type;
+							switch (smcsmicroReceiptType)
+							{
+							case SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONDEMAND_INFORMATION_WITH_QRCODE:
+							case SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONDEMAND_ONLY_QRCODE:
+								// On-demand modes are refused unless RegistryCheck reported the
+								// printer as active or as registered. Only the driver path sets
+								// active and only the SMCS_ port path sets register, and the SMCS_
+								// port path returns PRINTER_NAME_NOT_FOUND, so in practice only
+								// driver-based printers pass.
+								if (!flag && !flag2)
+								{
+									smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SETTING_VALUE_IS_INCORRECT;
+								}
+								break;
+							}
+							// The result can only be SUCCESS or SETTING_VALUE_IS_INCORRECT at this
+							// point, so this check means "the mode was not refused".
+							if (smcsmicroReceiptResult != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SETTING_VALUE_IS_INCORRECT)
+							{
+								// When the source path contains this default.xml path, the copy is
+								// skipped and UpdateXML edits whatever file is already at the
+								// backup path.
+								if (!text.Contains("F:\\_ESC-Win-COM\\ManageXml\\output\\default.xml"))
+								{
+									// The setting is written to the copy at backupPath, never to
+									// xmlpath. For the registry-port and PrinterInfo paths both
+									// point to the same file, so the copy overwrites the file with
+									// itself.
+									File.Copy(text, text2, true);
+								}
+								// The enum's integer value is what gets stored, e.g. ONLY_QRCODE
+								// is written as "2". GetMicroReceiptType maps 1 to 4 back to the
+								// same members, and anything else to DISABLE.
+								smcsmicroReceiptResult = this.UpdateXML(text2, "update", ((int)type).ToString());
+							}
+						}
+					}
+				}
+				catch (Exception)
+				{
+					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MUTEX_ERROR;
+				}
+				finally
+				{
+					if (flag3)
+					{
+						mutex.ReleaseMutex();
+					}
+				}
+			}
+			// The confirmation loop runs after the mutex is released, because GetMicroReceiptType
+			// takes the same named mutex itself and would otherwise wait on it.
+			if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+			{
+				Stopwatch stopwatch = new Stopwatch();
+				// The write is confirmed by reading the setting back until it reports the
+				// requested type. A failed read or a different value is retried, and the last
+				// read's result is returned when the time budget runs out.
+				for (;;)
+				{
+					SMCSMicroReceiptSetting.SMCSMicroReceiptType smcsmicroReceiptType;
+					stopwatch.Start();
+					smcsmicroReceiptResult = this.GetMicroReceiptType(printerName, out smcsmicroReceiptType);
+					stopwatch.Stop();
+					if (smcsmicroReceiptResult != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS || smcsmicroReceiptType != type)
+					{
+						TimeSpan elapsed = stopwatch.Elapsed;
+						// Stopwatch runs only around each GetMicroReceiptType call, so the budget
+						// counts time spent reading, not loop overhead. Elapsed.Seconds is the
+						// seconds component, not TotalSeconds; it exceeds 6 from 7 s of
+						// accumulated read time until the first full minute.
+						if (elapsed.Seconds > 6)
+						{
+							break;
+						}
+						continue;
+					}
+					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+					break;
+				}
+			}
+			return smcsmicroReceiptResult;
+		}
+
+		/// <summary>
+		/// Resolves the settings file in three ways. A printer installed under a known driver asks
+		/// the driver's helper DLL for its folder. An installed printer with an unknown driver
+		/// looks under ProgramData\DRAVANIX\PrinterInfo. A name that exists only as a port registry
+		/// key uses the PrinterInfo folder plus the port name. The out values are always assigned
+		/// on every path.
+		/// </summary>
+		private SMCSMicroReceiptSetting.SMCSMicroReceiptResult RegistryCheck(string printerName, out string xmlpath, out string backupPath, out bool active, out bool register)
+		{
+			// Only the empty string is treated specially; a null name reaches the printer lookups
+			// unchanged.
+			bool flag = printerName == string.Empty;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
+			if (flag)
+			{
+				xmlpath = "";
+				backupPath = "";
+				active = false;
+				register = false;
+				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
+			}
+			else if (this.NormalPrinterCheck(printerName))
+			{
+				string filename = "";
+				string driverName;
+				bool flag2 = this.NormalActiveCheck(printerName, out filename, out driverName);
+				if (flag2)
+				{
+					string productPath = this.GetProductPath(printerName, filename, driverName);
+					xmlpath = productPath + "\\MicroReceiptSetting.xml";
+					backupPath = "";
+					active = true;
+					register = false;
+					bool flag3 = this.XMLCheck(xmlpath);
+					if (flag3)
+					{
+						// The driver-based path keeps its working copy under ProgramData, one
+						// folder per printer name. CreateDirectory does nothing if the folder
+						// already exists.
+						string str = Environment.GetEnvironmentVariable("ProgramData") + "\\SMCS Micro Receipt Print Service\\" + printerName;
+						Directory.CreateDirectory(str);
+						backupPath = str + "\\MicroReceiptSetting.xml";
+						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+					}
+					else
+					{
+						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+					}
+				}
+				else
+				{
+					// Characters that are not allowed in file names are replaced with ~ and their
+					// two-digit hex code, e.g. "a\b" becomes "a~5Cb". Backslash goes first so that
+					// no character is encoded twice.
+					printerName = printerName.Replace("\\", "~5C");
+					printerName = printerName.Replace("%", "~25");
+					printerName = printerName.Replace("/", "~2F");
+					printerName = printerName.Replace(":", "~3A");
+					printerName = printerName.Replace("*", "~2A");
+					printerName = printerName.Replace("?", "~3F");
+					printerName = printerName.Replace("\"", "~22");
+					printerName = printerName.Replace("<", "~3C");
+					printerName = printerName.Replace(">", "~3E");
+					string text = Environment.GetEnvironmentVariable("ProgramData") + "\\DRAVANIX\\PrinterInfo\\" + printerName;
+					active = false;
+					register = false;
+					if (Directory.Exists(text))
+					{
+						string text2 = this.CharacteristicsName(driverName);
+						xmlpath = text + text2;
+						backupPath = text + text2;
+						bool flag4 = File.Exists(xmlpath);
+						if (flag4)
+						{
+							bool flag5 = this.XMLCheck(xmlpath);
+							if (flag5)
+							{
+								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+							}
+							else
+							{
+								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+							}
+						}
+						else
+						{
+							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+						}
+					}
+					else
+					{
+						xmlpath = "";
+						backupPath = "";
+						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+					}
+				}
+			}
+			else if (this.LegacyPrinterCheck(printerName))
+			{
+				// A port whose PortNumber starts with SMCS_ is reported as not found but with
+				// register set.
+				bool flag6 = this.LegacyActiveCheck(printerName);
+				if (flag6)
+				{
+					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
+					xmlpath = "";
+					backupPath = "";
+					active = false;
+					register = true;
+				}
+				else
+				{
+					string text3 = printerName;
+					printerName = printerName.Replace("\\", "~5C");
+					printerName = printerName.Replace("%", "~25");
+					printerName = printerName.Replace("/", "~2F");
+					printerName = printerName.Replace(":", "~3A");
+					printerName = printerName.Replace("*", "~2A");
+					printerName = printerName.Replace("?", "~3F");
+					printerName = printerName.Replace("\"", "~22");
+					printerName = printerName.Replace("<", "~3C");
+					printerName = printerName.Replace(">", "~3E");
+					string text4 = Environment.GetEnvironmentVariable("ProgramData") + "\\DRAVANIX\\PrinterInfo\\" + printerName;
+					active = false;
+					register = false;
+					if (Directory.Exists(text4))
+					{
+						string text5 = this.PortNumber(text3);
+						// "~21" is the same encoding for "!", giving a file named like
+						// <encodedName>!<PortName> next to the folder.
+						xmlpath = text4 + "~21" + text5;
+						backupPath = text4 + "~21" + text5;
+						bool flag7 = File.Exists(xmlpath);
+						if (flag7)
+						{
+							bool flag8 = this.XMLCheck(xmlpath);
+							if (flag8)
+							{
+								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+							}
+							else
+							{
+								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+							}
+						}
+						else
+						{
+							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+						}
+					}
+					else
+					{
+						xmlpath = "";
+						backupPath = "";
+						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+					}
+				}
+			}
+			else
+			{
+				xmlpath = "";
+				backupPath = "";
+				active = false;
+				register = false;
+				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
+			}
+			return smcsmicroReceiptResult;
+		}
+
+		private bool NormalPrinterCheck(string printerName)
+		{
+			bool result = false;
+			try
+			{
+				// Ordinal comparison means the name must match exactly, including letter case.
+				foreach (string b in PrinterSettings.InstalledPrinters)
+				{
+					if (b.Equals(printerName, StringComparison.Ordinal))
+					{
+						result = true;
+						break;
+					}
+				}
+			}
+			catch (Win32Exception)
+			{
+				result = false;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Maps the spooler's driver name to the helper DLL that knows the settings folder. An
+		/// unknown driver returns false but still hands back the driver name for the PrinterInfo
+		/// lookup.
+		/// </summary>
+		private bool NormalActiveCheck(string printerName, out string filename, out string driverName)
+		{
+			bool result = true;
+			try
+			{
+				SMCSMicroReceiptSetting.PRINTER_INFO_2 printerInfo = SMCSMicroReceiptSetting.GetPrinterInfo(printerName);
+				driverName = printerInfo.pDriverName;
+			}
+			catch (Exception)
+			{
+				filename = "";
+				driverName = "";
+				return false;
+			}
+			switch (driverName)
+			{
+			case "SMCSPrint.dll":
+			case "SS2PRINT6.DLL":
+			case "SMCSPrint":
+			case "EPUD_SC601.DLL":
+				filename = "SMCSMicroReceipt.dll";
+				break;
+			case "EPUD_SC602.DLL":
+			case "EPUD_SC603.DLL":
+			case "EPUD_SC604.DLL":
+			case "EPUD_SC605.DLL":
+				filename = "EPUDMR.dll";
+				break;
+			case "FEVP_SC1000V.dll":
+				filename = "SMCSMRFSC.dll";
+				break;
+			default:
+				filename = "";
+				result = false;
+				break;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Valid when some child of the smcsmr root has an attribute whose value is "name" and the
+		/// child has non-empty text. Load throws on a missing or bad file, which the public callers
+		/// catch.
+		/// </summary>
+		private bool XMLCheck(string xmlpath)
+		{
+			bool result = false;
+			XmlDocument xmlDocument = new XmlDocument();
+			xmlDocument.XmlResolver = null;
+			xmlDocument.Load(xmlpath);
+			XmlNode xmlNode = xmlDocument.SelectSingleNode("smcsmr");
+			if (xmlNode != null)
+			{
+				foreach (object obj in xmlNode.ChildNodes)
+				{
+					XmlNode xmlNode2 = (XmlNode)obj;
+					foreach (object obj2 in xmlNode2.Attributes)
+					{
+						XmlNode xmlNode3 = (XmlNode)obj2;
+						bool flag = xmlNode3.InnerText == "name";
+						if (flag)
+						{
+							bool flag2 = xmlNode2.InnerText.Length != 0;
+							if (flag2)
+							{
+								result = true;
+							}
+						}
+					}
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Sets the text of every child of smcsmr that carries an attribute valued as `arrtibute`,
+		/// and saves only when at least one was found, so a miss leaves the file untouched.
+		/// </summary>
+		private SMCSMicroReceiptSetting.SMCSMicroReceiptResult UpdateXML(string xmlpath, string arrtibute, string value)
+		{
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
+			XmlDocument xmlDocument = new XmlDocument();
+			xmlDocument.XmlResolver = null;
+			xmlDocument.Load(xmlpath);
+			XmlNode xmlNode = xmlDocument.SelectSingleNode("smcsmr");
+			bool flag = xmlNode == null;
+			if (flag)
+			{
+				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+			}
+			else
+			{
+				foreach (object obj in xmlNode.ChildNodes)
+				{
+					XmlNode xmlNode2 = (XmlNode)obj;
+					foreach (object obj2 in xmlNode2.Attributes)
+					{
+						XmlNode xmlNode3 = (XmlNode)obj2;
+						bool flag2 = xmlNode3.InnerText == arrtibute;
+						if (flag2)
+						{
+							xmlNode2.InnerText = value;
+							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+						}
+					}
+				}
+				bool flag3 = smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+				if (flag3)
+				{
+					xmlDocument.Save(xmlpath);
+				}
+			}
+			return smcsmicroReceiptResult;
+		}
+
+		private string Analysis(string xmlPath, string arrtibute)
+		{
+			string result = null;
+			try
+			{
+				using (XmlTextReader xmlTextReader = new XmlTextReader(xmlPath))
+				{
+					xmlTextReader.XmlResolver = null;
+					result = this.XmlAnalysis(xmlTextReader, "", arrtibute);
+				}
+			}
+			catch
+			{
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Recursive scan that builds a path from element names plus the name attribute, e.g.
+		/// &lt;smcsmr&gt;&lt;update name="type"&gt;1 matches "smcsmr/update/type". The match is
+		/// case-insensitive, and the element's text is returned. Returning on EndElement makes each
+		/// recursion level cover one element's children.
+		/// </summary>
+		private string XmlAnalysis(XmlTextReader xml, string path, string arrtibute)
+		{
+			while (xml.Read())
+			{
+				XmlNodeType nodeType = xml.NodeType;
+				if (nodeType == XmlNodeType.Element)
+				{
+					bool hasAttributes = xml.HasAttributes;
+					if (hasAttributes)
+					{
+						for (int i = 0; i < xml.AttributeCount; i++)
+						{
+							xml.MoveToAttribute(i);
+							// xml.Read() runs only after the name matches, moving from the
+							// attribute to the element's first child, whose Value is the text.
+							bool flag = xml.Name.ToLower() == "name" && (path + xml.Value).ToLower() == arrtibute.ToLower() && xml.Read();
+							if (flag)
+							{
+								return xml.Value;
+							}
+						}
+						xml.MoveToElement();
+					}
+					string text = this.XmlAnalysis(xml, path + xml.LocalName + "/", arrtibute);
+					bool flag2 = text != null;
+					if (flag2)
+					{
+						return text;
+					}
+				}
+				else
+				{
+					bool flag3 = xml.NodeType == XmlNodeType.EndElement;
+					if (flag3)
+					{
+						break;
+					}
+				}
+			}
+			return null;
+		}
+
+		private string CharacteristicsName(string driverName)
+		{
+			string result = "{DefaultCharacteristicsFile}";
+			bool flag = driverName.StartsWith("{DriverPrefix1}");
+			if (flag)
+			{
+				result = "{CharacteristicsFile1}";
+			}
+			else if (driverName.StartsWith("{DriverPrefix2}"))
+			{
+				result = "{CharacteristicsFile2}";
+			}
+			else
+			{
+				result = "{DefaultCharacteristicsFile}";
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Returns "" on any failure, so the settings path becomes "\MicroReceiptSetting.xml" and
+		/// XMLCheck then throws.
+		/// </summary>
+		private string GetProductPath(string printerName, string filename, string driverName)
+		{
+			string text = "";
+			string text2 = "";
+			uint num = 0U;
+			string result;
+			try
+			{
+				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DRAVANIX\\SMCSMicroReceipt\\Environment"))
+				{
+					text = (string)registryKey.GetValue("Path");
+				}
+				text += filename;
+				IntPtr intPtr = SMCSMicroReceiptSetting.LoadLibraryA(text);
+				IntPtr procAddress = SMCSMicroReceiptSetting.GetProcAddress(intPtr, "PathInfo");
+				SMCSMicroReceiptSetting.PathInfoDelegate pathInfo = (SMCSMicroReceiptSetting.PathInfoDelegate)Marshal.GetDelegateForFunctionPointer(procAddress, typeof(SMCSMicroReceiptSetting.PathInfoDelegate));
+				// Called twice in the usual way: first with no buffer to learn the required
+				// length, then with a buffer of that size. The length includes the terminator,
+				// hence Length = num - 1.
+				pathInfo(printerName, null, 0U, out num);
+				char[] array = new char[num];
+				StringBuilder stringBuilder = new StringBuilder();
+				stringBuilder.Capacity = (int)num;
+				stringBuilder.Length = (int)num - 1;
+				pathInfo(printerName, stringBuilder, (uint)array.Length, out num);
+				text2 = stringBuilder.ToString();
+				SMCSMicroReceiptSetting.FreeLibrary(intPtr);
+			}
+			catch
+			{
+			}
+			result = text2;
+			return result;
+		}
+
+		private bool LegacyPrinterCheck(string printerName)
+		{
+			bool result = false;
+			// USB Monitor ports are tried first and Local Port second.
+			RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
+			if (registryKey2 == null)
+			{
+				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
+			}
+			bool flag = registryKey2 != null;
+			if (flag)
+			{
+				string text = (string)registryKey2.GetValue("PortNumber");
+				registryKey2.Close();
+				result = true;
+			}
+			return result;
+		}
+
+		private bool LegacyActiveCheck(string printerName)
+		{
+			bool result = false;
+			RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
+			if (registryKey2 == null)
+			{
+				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
+			}
+			bool flag = registryKey2 != null;
+			if (flag)
+			{
+				string text = (string)registryKey2.GetValue("PortNumber");
+				registryKey2.Close();
+				bool flag2 = text.StartsWith("SMCS_");
+				if (flag2)
+				{
+					result = true;
+				}
+			}
+			return result;
+		}
+
+		private string PortNumber(string printerName)
+		{
+			string result = "";
+			RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
+			if (registryKey2 == null)
+			{
+				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
+			}
+			bool flag = registryKey2 != null;
+			if (flag)
+			{
+				result = (string)registryKey2.GetValue("PortName");
+				registryKey2.Close();
+			}
+			return result;
+		}
+
+		[DllImport("kernel32.dll", BestFitMapping = false, CharSet =CharSet.Ansi,ThrowOnUnmappableChar=true)]
+		private static extern IntPtr LoadLibraryA(string lpFileName);
+		[DllImport("kernel32.dll")]
+		private static extern bool FreeLibrary(IntPtr hModule);
+		[DllImport("kernel32.dll", BestFitMapping = false, CharSet =CharSet.Ansi,ThrowOnUnmappableChar=true)]
+		private static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+		[DllImport("winspool.drv", CharSet =CharSet.Auto, SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+		private static extern bool OpenPrinterW(string pPrinterName, out IntPtr phPrinter, IntPtr pDefault);
+
+		[DllImport("winspool.drv", CharSet =CharSet.Auto, SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+		private static extern bool ClosePrinter(IntPtr phPrinter);
+
+		[DllImport("winspool.drv", CharSet =CharSet.Auto, SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+		private static extern bool GetPrinterW(IntPtr hPrinter, int dwLevel, IntPtr pPrinter, int dwBuf, out int dwNeeded);
+
+		private static SMCSMicroReceiptSetting.PRINTER_INFO_2 GetPrinterInfo(string printerName)
+		{
+			IntPtr hPrinter;
+			bool flag = !SMCSMicroReceiptSetting.OpenPrinterW(printerName, out hPrinter, IntPtr.Zero);
+			if (flag)
+			{
+				throw new Win32Exception(Marshal.GetLastWin32Error());
+			}
+			IntPtr intPtr = IntPtr.Zero;
+			try
+			{
+				int cbBuf;
+				// The first call only reports the required size in cbBuf; a zero size ends in the
+				// generic exception.
+				SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, IntPtr.Zero, 0, out cbBuf);
+				bool flag3 = cbBuf > 0;
+				if (flag3)
+				{
+					intPtr = Marshal.AllocHGlobal(cbBuf);
+					int num2;
+					bool flagPrinterWInfo2 = SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, intPtr, cbBuf, out num2);
+					bool flag4 = !flagPrinterWInfo2;
+					if (flag4)
+					{
+						throw new Win32Exception(Marshal.GetLastWin32Error());
+					}
+					return (SMCSMicroReceiptSetting.PRINTER_INFO_2)Marshal.PtrToStructure(intPtr, typeof(SMCSMicroReceiptSetting.PRINTER_INFO_2));
+				}
+				throw new Exception("GetPrinterW failed.");
+			}
+			finally
+			{
+				SMCSMicroReceiptSetting.ClosePrinter(hPrinter);
+				// FreeHGlobal on IntPtr.Zero is a no-op, so this is fine when allocation never
+				// happened.
+				Marshal.FreeHGlobal(intPtr);
+			}
+		}
+
+		public enum SMCSMicroReceiptType
+		{
+			DISABLE,
+			INFORMATION_WITH_QRCODE,
+			ONLY_QRCODE,
+			ONDEMAND_INFORMATION_WITH_QRCODE,
+			ONDEMAND_ONLY_QRCODE
+		}
+
+		public enum SMCSMicroReceiptResult
+		{
+			SUCCESS,
+			SMCS_NOT_REGISTERED,
+			PRINTER_NAME_NOT_FOUND,
+			MICRORECEIPT_PARMETER_NOT_FOUND,
+			SETTING_VALUE_IS_INCORRECT,
+			INITIALIZE_ERROR,
+			XML_FILE_NOT_BE_LOADED,
+			TIMEOUT,
+			MUTEX_ERROR
+		}
+
+		/// <summary>
+		/// Field order and types must match the Win32 PRINTER_INFO_2 layout exactly, because
+		/// PtrToStructure reads them in sequence.
+		/// </summary>
+		[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto)]
+		private struct PRINTER_INFO_2
+		{
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pServerName;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pPrinterName;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pShareName;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pPortName;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pDriverName;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pComment;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pLocation;
+			public IntPtr pDevMode;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pSepFile;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pPrintProcessor;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pDatatype;
+			[MarshalAs(UnmanagedType.LPTStr)]
+			public string pParameters;
+			public IntPtr pSecurityDescriptor;
+			public uint Attributes;
+			public uint Priority;
+			public uint DefaultPriority;
+			public uint StartTime;
+			public uint UntilTime;
+			public uint Status;
+			public uint cJobs;
+			public uint AveragePPM;
+		}
+
+		private delegate uint PathInfoDelegate([MarshalAs(UnmanagedType.LPStr)] string pModule, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pPath, uint BufFileLeng, out uint pBufActLeng);
+	}
+}
