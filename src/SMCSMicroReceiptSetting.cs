@@ -50,7 +50,7 @@ namespace SMCSMicroReceipt
 						smcsmicroReceiptResult = this.RegistryCheck(printerName, out text5, out text6, out flag, out flag2);
 						if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 						{
-							text4 = this.Analysis(text5, "smcsmr/update/type");
+							text4 = this.Analysis(text5, "smcsmr/update");
 							if (text4 == null)
 							{
 								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
@@ -148,12 +148,12 @@ namespace SMCSMicroReceipt
 								// When the source path contains this default.xml path, the copy is
 								// skipped and UpdateXML edits whatever file is already at the
 								// backup path.
-								if (!text.Contains("F:\\_ESC-Win-COM\\ManageXml\\output\\default.xml"))
+								if (!text.Contains("F:\\_ESC-Win-COM\\ManageXml\\output\\default.xml") && text != text2)
 								{
 									// The setting is written to the copy at backupPath, never to
 									// xmlpath. For the registry-port and PrinterInfo paths both
-									// point to the same file, so the copy overwrites the file with
-									// itself.
+									// point to the same file, so nothing is copied and the file
+									// is edited in place.
 									File.Copy(text, text2, true);
 								}
 								// The enum's integer value is what gets stored, e.g. ONLY_QRCODE
@@ -540,7 +540,7 @@ namespace SMCSMicroReceipt
 
 		/// <summary>
 		/// Recursive scan that builds a path from element names plus the name attribute, e.g.
-		/// &lt;smcsmr&gt;&lt;update name="type"&gt;1 matches "smcsmr/update/type". The match is
+		/// &lt;smcsmr&gt;&lt;item name="update"&gt;1 matches "smcsmr/update". The match is
 		/// case-insensitive, and the element's text is returned. Returning on EndElement makes each
 		/// recursion level cover one element's children.
 		/// </summary>
