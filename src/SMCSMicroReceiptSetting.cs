@@ -542,7 +542,7 @@ namespace SMCSMicroReceipt
 		/// Recursive scan that builds a path from element names plus the name attribute, e.g.
 		/// &lt;smcsmr&gt;&lt;item name="update"&gt;1 matches "smcsmr/update". The match is
 		/// case-insensitive, and the element's text is returned. Returning on EndElement makes each
-		/// recursion level cover one element's children.
+		/// recursion level cover one element's children; an empty element has none, so it is not entered.
 		/// </summary>
 		private string XmlAnalysis(XmlTextReader xml, string path, string arrtibute)
 		{
@@ -567,7 +567,7 @@ namespace SMCSMicroReceipt
 						}
 						xml.MoveToElement();
 					}
-					string text = this.XmlAnalysis(xml, path + xml.LocalName + "/", arrtibute);
+					string text = xml.IsEmptyElement ? null : this.XmlAnalysis(xml, path + xml.LocalName + "/", arrtibute);
 					bool flag2 = text != null;
 					if (flag2)
 					{
