@@ -23,7 +23,6 @@ namespace SMCSMicroReceipt
 			bool flag;
 			bool flag2;
 			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
-			int num;
 			type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.DISABLE;
 			// A Global named mutex serialises readers and writers across all sessions and
 			// processes. The rule that lets every user have full control allows processes running
@@ -59,8 +58,7 @@ namespace SMCSMicroReceipt
 							{
 								// Convert.ToInt32 throws on non-numeric text; that surfaces as
 								// MUTEX_ERROR, not as a parameter error.
-								num = Convert.ToInt32(text4);
-								switch (num)
+								switch (Convert.ToInt32(text4))
 								{
 								case 1:
 									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.INFORMATION_WITH_QRCODE;
@@ -125,8 +123,7 @@ namespace SMCSMicroReceipt
 						smcsmicroReceiptResult = this.RegistryCheck(printerName, out text, out text2, out flag, out flag2);
 						if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 						{
-							SMCSMicroReceiptSetting.SMCSMicroReceiptType smcsmicroReceiptType = type;
-							switch (smcsmicroReceiptType)
+							switch (type)
 							{
 							case SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONDEMAND_INFORMATION_WITH_QRCODE:
 							case SMCSMicroReceiptSetting.SMCSMicroReceiptType.ONDEMAND_ONLY_QRCODE:
@@ -192,12 +189,11 @@ namespace SMCSMicroReceipt
 					stopwatch.Stop();
 					if (smcsmicroReceiptResult != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS || smcsmicroReceiptType != type)
 					{
-						TimeSpan elapsed = stopwatch.Elapsed;
 						// Stopwatch runs only around each GetMicroReceiptType call, so the budget
 						// counts time spent reading, not loop overhead. Elapsed.Seconds is the
 						// seconds component, not TotalSeconds; it exceeds 6 from 7 s of
 						// accumulated read time until the first full minute.
-						if (elapsed.Seconds > 6)
+						if (stopwatch.Elapsed.Seconds > 6)
 						{
 							break;
 						}
@@ -221,9 +217,8 @@ namespace SMCSMicroReceipt
 		{
 			// Only the empty string is treated specially; a null name reaches the printer lookups
 			// unchanged.
-			bool flag = printerName == string.Empty;
 			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
-			if (flag)
+			if (printerName == string.Empty)
 			{
 				xmlpath = "";
 				backupPath = "";
@@ -235,16 +230,14 @@ namespace SMCSMicroReceipt
 			{
 				string filename = "";
 				string driverName;
-				bool flag2 = this.NormalActiveCheck(printerName, out filename, out driverName);
-				if (flag2)
+				if (this.NormalActiveCheck(printerName, out filename, out driverName))
 				{
 					string productPath = this.GetProductPath(printerName, filename, driverName);
 					xmlpath = productPath + "\\MicroReceiptSetting.xml";
 					backupPath = "";
 					active = true;
 					register = false;
-					bool flag3 = this.XMLCheck(xmlpath);
-					if (flag3)
+					if (this.XMLCheck(xmlpath))
 					{
 						// The driver-based path keeps its working copy under ProgramData, one
 						// folder per printer name. CreateDirectory does nothing if the folder
@@ -281,11 +274,9 @@ namespace SMCSMicroReceipt
 						string text2 = this.CharacteristicsName(driverName);
 						xmlpath = text + text2;
 						backupPath = text + text2;
-						bool flag4 = File.Exists(xmlpath);
-						if (flag4)
+						if (File.Exists(xmlpath))
 						{
-							bool flag5 = this.XMLCheck(xmlpath);
-							if (flag5)
+							if (this.XMLCheck(xmlpath))
 							{
 								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 							}
@@ -311,8 +302,7 @@ namespace SMCSMicroReceipt
 			{
 				// A port whose PortNumber starts with SMCS_ is reported as not found but with
 				// register set.
-				bool flag6 = this.LegacyActiveCheck(printerName);
-				if (flag6)
+				if (this.LegacyActiveCheck(printerName))
 				{
 					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
 					xmlpath = "";
@@ -342,11 +332,9 @@ namespace SMCSMicroReceipt
 						// <encodedName>!<PortName> next to the folder.
 						xmlpath = text4 + "~21" + text5;
 						backupPath = text4 + "~21" + text5;
-						bool flag7 = File.Exists(xmlpath);
-						if (flag7)
+						if (File.Exists(xmlpath))
 						{
-							bool flag8 = this.XMLCheck(xmlpath);
-							if (flag8)
+							if (this.XMLCheck(xmlpath))
 							{
 								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 							}
@@ -459,17 +447,13 @@ namespace SMCSMicroReceipt
 			XmlNode xmlNode = xmlDocument.SelectSingleNode("smcsmr");
 			if (xmlNode != null)
 			{
-				foreach (object obj in xmlNode.ChildNodes)
+				foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
 				{
-					XmlNode xmlNode2 = (XmlNode)obj;
-					foreach (object obj2 in xmlNode2.Attributes)
+					foreach (XmlNode xmlNode3 in xmlNode2.Attributes)
 					{
-						XmlNode xmlNode3 = (XmlNode)obj2;
-						bool flag = xmlNode3.InnerText == "name";
-						if (flag)
+						if (xmlNode3.InnerText == "name")
 						{
-							bool flag2 = xmlNode2.InnerText.Length != 0;
-							if (flag2)
+							if (xmlNode2.InnerText.Length != 0)
 							{
 								result = true;
 							}
@@ -491,29 +475,24 @@ namespace SMCSMicroReceipt
 			xmlDocument.XmlResolver = null;
 			xmlDocument.Load(xmlpath);
 			XmlNode xmlNode = xmlDocument.SelectSingleNode("smcsmr");
-			bool flag = xmlNode == null;
-			if (flag)
+			if (xmlNode == null)
 			{
 				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 			}
 			else
 			{
-				foreach (object obj in xmlNode.ChildNodes)
+				foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
 				{
-					XmlNode xmlNode2 = (XmlNode)obj;
-					foreach (object obj2 in xmlNode2.Attributes)
+					foreach (XmlNode xmlNode3 in xmlNode2.Attributes)
 					{
-						XmlNode xmlNode3 = (XmlNode)obj2;
-						bool flag2 = xmlNode3.InnerText == arrtibute;
-						if (flag2)
+						if (xmlNode3.InnerText == arrtibute)
 						{
 							xmlNode2.InnerText = value;
 							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 						}
 					}
 				}
-				bool flag3 = smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
-				if (flag3)
+				if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 				{
 					xmlDocument.Save(xmlpath);
 				}
@@ -548,19 +527,16 @@ namespace SMCSMicroReceipt
 		{
 			while (xml.Read())
 			{
-				XmlNodeType nodeType = xml.NodeType;
-				if (nodeType == XmlNodeType.Element)
+				if (xml.NodeType == XmlNodeType.Element)
 				{
-					bool hasAttributes = xml.HasAttributes;
-					if (hasAttributes)
+					if (xml.HasAttributes)
 					{
 						for (int i = 0; i < xml.AttributeCount; i++)
 						{
 							xml.MoveToAttribute(i);
 							// xml.Read() runs only after the name matches, moving from the
 							// attribute to the element's first child, whose Value is the text.
-							bool flag = xml.Name.ToLower() == "name" && (path + xml.Value).ToLower() == arrtibute.ToLower() && xml.Read();
-							if (flag)
+							if (xml.Name.ToLower() == "name" && (path + xml.Value).ToLower() == arrtibute.ToLower() && xml.Read())
 							{
 								return xml.Value;
 							}
@@ -568,16 +544,14 @@ namespace SMCSMicroReceipt
 						xml.MoveToElement();
 					}
 					string text = xml.IsEmptyElement ? null : this.XmlAnalysis(xml, path + xml.LocalName + "/", arrtibute);
-					bool flag2 = text != null;
-					if (flag2)
+					if (text != null)
 					{
 						return text;
 					}
 				}
 				else
 				{
-					bool flag3 = xml.NodeType == XmlNodeType.EndElement;
-					if (flag3)
+					if (xml.NodeType == XmlNodeType.EndElement)
 					{
 						break;
 					}
@@ -589,8 +563,7 @@ namespace SMCSMicroReceipt
 		private string CharacteristicsName(string driverName)
 		{
 			string result = "{DefaultCharacteristicsFile}";
-			bool flag = driverName.StartsWith("{DriverPrefix1}");
-			if (flag)
+			if (driverName.StartsWith("{DriverPrefix1}"))
 			{
 				result = "{CharacteristicsFile1}";
 			}
@@ -614,7 +587,6 @@ namespace SMCSMicroReceipt
 			string text = "";
 			string text2 = "";
 			uint num = 0U;
-			string result;
 			try
 			{
 				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DRAVANIX\\SMCSMicroReceipt\\Environment"))
@@ -629,19 +601,17 @@ namespace SMCSMicroReceipt
 				// length, then with a buffer of that size. The length includes the terminator,
 				// hence Length = num - 1.
 				pathInfo(printerName, null, 0U, out num);
-				char[] array = new char[num];
 				StringBuilder stringBuilder = new StringBuilder();
 				stringBuilder.Capacity = (int)num;
 				stringBuilder.Length = (int)num - 1;
-				pathInfo(printerName, stringBuilder, (uint)array.Length, out num);
+				pathInfo(printerName, stringBuilder, num, out num);
 				text2 = stringBuilder.ToString();
 				SMCSMicroReceiptSetting.FreeLibrary(intPtr);
 			}
 			catch
 			{
 			}
-			result = text2;
-			return result;
+			return text2;
 		}
 
 		private bool LegacyPrinterCheck(string printerName)
@@ -653,8 +623,7 @@ namespace SMCSMicroReceipt
 			{
 				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
 			}
-			bool flag = registryKey2 != null;
-			if (flag)
+			if (registryKey2 != null)
 			{
 				string text = (string)registryKey2.GetValue("PortNumber");
 				registryKey2.Close();
@@ -671,13 +640,11 @@ namespace SMCSMicroReceipt
 			{
 				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
 			}
-			bool flag = registryKey2 != null;
-			if (flag)
+			if (registryKey2 != null)
 			{
 				string text = (string)registryKey2.GetValue("PortNumber");
 				registryKey2.Close();
-				bool flag2 = text.StartsWith("SMCS_");
-				if (flag2)
+				if (text.StartsWith("SMCS_"))
 				{
 					result = true;
 				}
@@ -693,8 +660,7 @@ namespace SMCSMicroReceipt
 			{
 				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
 			}
-			bool flag = registryKey2 != null;
-			if (flag)
+			if (registryKey2 != null)
 			{
 				result = (string)registryKey2.GetValue("PortName");
 				registryKey2.Close();
@@ -720,8 +686,7 @@ namespace SMCSMicroReceipt
 		private static SMCSMicroReceiptSetting.PRINTER_INFO_2 GetPrinterInfo(string printerName)
 		{
 			IntPtr hPrinter;
-			bool flag = !SMCSMicroReceiptSetting.OpenPrinterW(printerName, out hPrinter, IntPtr.Zero);
-			if (flag)
+			if (!SMCSMicroReceiptSetting.OpenPrinterW(printerName, out hPrinter, IntPtr.Zero))
 			{
 				throw new Win32Exception(Marshal.GetLastWin32Error());
 			}
@@ -732,14 +697,11 @@ namespace SMCSMicroReceipt
 				// The first call only reports the required size in cbBuf; a zero size ends in the
 				// generic exception.
 				SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, IntPtr.Zero, 0, out cbBuf);
-				bool flag3 = cbBuf > 0;
-				if (flag3)
+				if (cbBuf > 0)
 				{
 					intPtr = Marshal.AllocHGlobal(cbBuf);
 					int num2;
-					bool flagPrinterWInfo2 = SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, intPtr, cbBuf, out num2);
-					bool flag4 = !flagPrinterWInfo2;
-					if (flag4)
+					if (!SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, intPtr, cbBuf, out num2))
 					{
 						throw new Win32Exception(Marshal.GetLastWin32Error());
 					}
