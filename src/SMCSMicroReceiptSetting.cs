@@ -17,12 +17,12 @@ namespace SMCSMicroReceipt
 	{
 		public SMCSMicroReceiptSetting.SMCSMicroReceiptResult GetMicroReceiptType(string printerName, out SMCSMicroReceiptSetting.SMCSMicroReceiptType type)
 		{
-			string text5;
-			string text4;
-			string text6;
-			bool flag;
-			bool flag2;
-			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
+			string xmlPath;
+			string value;
+			string backupPath;
+			bool active;
+			bool register;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult result;
 			type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.DISABLE;
 			// A Global named mutex serialises readers and writers across all sessions and
 			// processes. The rule that lets every user have full control allows processes running
@@ -33,32 +33,32 @@ namespace SMCSMicroReceipt
 				MutexSecurity mutexSecurity = new MutexSecurity();
 				mutexSecurity.AddAccessRule(rule);
 				mutex.SetAccessControl(mutexSecurity);
-				bool flag3 = false;
+				bool locked = false;
 				try
 				{
 					// Waits at most 3 seconds and returns TIMEOUT instead of blocking. Any
 					// exception inside the try, including file, XML and conversion errors, is
 					// reported as MUTEX_ERROR.
-					flag3 = mutex.WaitOne(3000, false);
-					if (!flag3)
+					locked = mutex.WaitOne(3000, false);
+					if (!locked)
 					{
-						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.TIMEOUT;
+						result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.TIMEOUT;
 					}
 					else
 					{
-						smcsmicroReceiptResult = this.RegistryCheck(printerName, out text5, out text6, out flag, out flag2);
-						if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+						result = this.RegistryCheck(printerName, out xmlPath, out backupPath, out active, out register);
+						if (result == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 						{
-							text4 = this.Analysis(text5, "smcsmr/update");
-							if (text4 == null)
+							value = this.Analysis(xmlPath, "smcsmr/update");
+							if (value == null)
 							{
-								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
+								result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
 							}
 							else
 							{
 								// Convert.ToInt32 throws on non-numeric text; that surfaces as
 								// MUTEX_ERROR, not as a parameter error.
-								switch (Convert.ToInt32(text4))
+								switch (Convert.ToInt32(value))
 								{
 								case 1:
 									type = SMCSMicroReceiptSetting.SMCSMicroReceiptType.INFORMATION_WITH_QRCODE;
@@ -82,46 +82,46 @@ namespace SMCSMicroReceipt
 				}
 				catch (Exception)
 				{
-					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MUTEX_ERROR;
+					result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MUTEX_ERROR;
 				}
 				finally
 				{
 					// Release only when the wait succeeded, because releasing a mutex that is not
 					// owned throws.
-					if (flag3)
+					if (locked)
 					{
 						mutex.ReleaseMutex();
 					}
 				}
 			}
-			return smcsmicroReceiptResult;
+			return result;
 		}
 
 		public SMCSMicroReceiptSetting.SMCSMicroReceiptResult SetMicroReceiptType(string printerName, SMCSMicroReceiptSetting.SMCSMicroReceiptType type)
 		{
-			string text = "";
-			string text2 = "";
-			bool flag = false;
-			bool flag2 = false;
-			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
+			string xmlPath = "";
+			string backupPath = "";
+			bool active = false;
+			bool register = false;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult result;
 			using (Mutex mutex = new Mutex(false, "Global\\SMCSMicroReceipt"))
 			{
 				MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
 				MutexSecurity mutexSecurity = new MutexSecurity();
 				mutexSecurity.AddAccessRule(rule);
 				mutex.SetAccessControl(mutexSecurity);
-				bool flag3 = false;
+				bool locked = false;
 				try
 				{
-					flag3 = mutex.WaitOne(3000, false);
-					if (!flag3)
+					locked = mutex.WaitOne(3000, false);
+					if (!locked)
 					{
-						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.TIMEOUT;
+						result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.TIMEOUT;
 					}
 					else
 					{
-						smcsmicroReceiptResult = this.RegistryCheck(printerName, out text, out text2, out flag, out flag2);
-						if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+						result = this.RegistryCheck(printerName, out xmlPath, out backupPath, out active, out register);
+						if (result == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 						{
 							switch (type)
 							{
@@ -132,42 +132,42 @@ namespace SMCSMicroReceipt
 								// active and only the SMCS_ port path sets register, and the SMCS_
 								// port path returns PRINTER_NAME_NOT_FOUND, so in practice only
 								// driver-based printers pass.
-								if (!flag && !flag2)
+								if (!active && !register)
 								{
-									smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SETTING_VALUE_IS_INCORRECT;
+									result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SETTING_VALUE_IS_INCORRECT;
 								}
 								break;
 							}
 							// The result can only be SUCCESS or SETTING_VALUE_IS_INCORRECT at this
 							// point, so this check means "the mode was not refused".
-							if (smcsmicroReceiptResult != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SETTING_VALUE_IS_INCORRECT)
+							if (result != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SETTING_VALUE_IS_INCORRECT)
 							{
 								// When the source path contains this default.xml path, the copy is
 								// skipped and UpdateXML edits whatever file is already at the
 								// backup path.
-								if (!text.Contains("F:\\_ESC-Win-COM\\ManageXml\\output\\default.xml") && text != text2)
+								if (!xmlPath.Contains("F:\\_ESC-Win-COM\\ManageXml\\output\\default.xml") && xmlPath != backupPath)
 								{
 									// The setting is written to the copy at backupPath, never to
-									// xmlpath. For the registry-port and PrinterInfo paths both
+									// xmlPath. For the registry-port and PrinterInfo paths both
 									// point to the same file, so nothing is copied and the file
 									// is edited in place.
-									File.Copy(text, text2, true);
+									File.Copy(xmlPath, backupPath, true);
 								}
 								// The enum's integer value is what gets stored, e.g. ONLY_QRCODE
 								// is written as "2". GetMicroReceiptType maps 1 to 4 back to the
 								// same members, and anything else to DISABLE.
-								smcsmicroReceiptResult = this.UpdateXML(text2, "update", ((int)type).ToString());
+								result = this.UpdateXML(backupPath, "update", ((int)type).ToString());
 							}
 						}
 					}
 				}
 				catch (Exception)
 				{
-					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MUTEX_ERROR;
+					result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MUTEX_ERROR;
 				}
 				finally
 				{
-					if (flag3)
+					if (locked)
 					{
 						mutex.ReleaseMutex();
 					}
@@ -175,7 +175,7 @@ namespace SMCSMicroReceipt
 			}
 			// The confirmation loop runs after the mutex is released, because GetMicroReceiptType
 			// takes the same named mutex itself and would otherwise wait on it.
-			if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+			if (result == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 			{
 				Stopwatch stopwatch = new Stopwatch();
 				// The write is confirmed by reading the setting back until it reports the
@@ -183,11 +183,11 @@ namespace SMCSMicroReceipt
 				// read's result is returned when the time budget runs out.
 				for (;;)
 				{
-					SMCSMicroReceiptSetting.SMCSMicroReceiptType smcsmicroReceiptType;
+					SMCSMicroReceiptSetting.SMCSMicroReceiptType readType;
 					stopwatch.Start();
-					smcsmicroReceiptResult = this.GetMicroReceiptType(printerName, out smcsmicroReceiptType);
+					result = this.GetMicroReceiptType(printerName, out readType);
 					stopwatch.Stop();
-					if (smcsmicroReceiptResult != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS || smcsmicroReceiptType != type)
+					if (result != SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS || readType != type)
 					{
 						// Stopwatch runs only around each GetMicroReceiptType call, so the budget
 						// counts time spent reading, not loop overhead. Elapsed.Seconds is the
@@ -199,11 +199,11 @@ namespace SMCSMicroReceipt
 						}
 						continue;
 					}
-					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+					result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 					break;
 				}
 			}
-			return smcsmicroReceiptResult;
+			return result;
 		}
 
 		/// <summary>
@@ -213,18 +213,18 @@ namespace SMCSMicroReceipt
 		/// key uses the PrinterInfo folder plus the port name. The out values are always assigned
 		/// on every path.
 		/// </summary>
-		private SMCSMicroReceiptSetting.SMCSMicroReceiptResult RegistryCheck(string printerName, out string xmlpath, out string backupPath, out bool active, out bool register)
+		private SMCSMicroReceiptSetting.SMCSMicroReceiptResult RegistryCheck(string printerName, out string xmlPath, out string backupPath, out bool active, out bool register)
 		{
 			// Only the empty string is treated specially; a null name reaches the printer lookups
 			// unchanged.
-			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult result;
 			if (printerName == string.Empty)
 			{
-				xmlpath = "";
+				xmlPath = "";
 				backupPath = "";
 				active = false;
 				register = false;
-				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
+				result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
 			}
 			else if (this.NormalPrinterCheck(printerName))
 			{
@@ -233,23 +233,23 @@ namespace SMCSMicroReceipt
 				if (this.NormalActiveCheck(printerName, out filename, out driverName))
 				{
 					string productPath = this.GetProductPath(printerName, filename, driverName);
-					xmlpath = productPath + "\\MicroReceiptSetting.xml";
+					xmlPath = productPath + "\\MicroReceiptSetting.xml";
 					backupPath = "";
 					active = true;
 					register = false;
-					if (this.XMLCheck(xmlpath))
+					if (this.XMLCheck(xmlPath))
 					{
 						// The driver-based path keeps its working copy under ProgramData, one
 						// folder per printer name. CreateDirectory does nothing if the folder
 						// already exists.
-						string str = Environment.GetEnvironmentVariable("ProgramData") + "\\SMCS Micro Receipt Print Service\\" + printerName;
-						Directory.CreateDirectory(str);
-						backupPath = str + "\\MicroReceiptSetting.xml";
-						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+						string backupFolder = Environment.GetEnvironmentVariable("ProgramData") + "\\SMCS Micro Receipt Print Service\\" + printerName;
+						Directory.CreateDirectory(backupFolder);
+						backupPath = backupFolder + "\\MicroReceiptSetting.xml";
+						result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 					}
 					else
 					{
-						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+						result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 					}
 				}
 				else
@@ -266,35 +266,35 @@ namespace SMCSMicroReceipt
 					printerName = printerName.Replace("\"", "~22");
 					printerName = printerName.Replace("<", "~3C");
 					printerName = printerName.Replace(">", "~3E");
-					string text = Environment.GetEnvironmentVariable("ProgramData") + "\\DRAVANIX\\PrinterInfo\\" + printerName;
+					string printerInfoPath = Environment.GetEnvironmentVariable("ProgramData") + "\\DRAVANIX\\PrinterInfo\\" + printerName;
 					active = false;
 					register = false;
-					if (Directory.Exists(text))
+					if (Directory.Exists(printerInfoPath))
 					{
-						string text2 = this.CharacteristicsName(driverName);
-						xmlpath = text + text2;
-						backupPath = text + text2;
-						if (File.Exists(xmlpath))
+						string characteristicsName = this.CharacteristicsName(driverName);
+						xmlPath = printerInfoPath + characteristicsName;
+						backupPath = printerInfoPath + characteristicsName;
+						if (File.Exists(xmlPath))
 						{
-							if (this.XMLCheck(xmlpath))
+							if (this.XMLCheck(xmlPath))
 							{
-								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+								result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 							}
 							else
 							{
-								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+								result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 							}
 						}
 						else
 						{
-							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+							result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 						}
 					}
 					else
 					{
-						xmlpath = "";
+						xmlPath = "";
 						backupPath = "";
-						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+						result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 					}
 				}
 			}
@@ -304,15 +304,15 @@ namespace SMCSMicroReceipt
 				// register set.
 				if (this.LegacyActiveCheck(printerName))
 				{
-					smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
-					xmlpath = "";
+					result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
+					xmlPath = "";
 					backupPath = "";
 					active = false;
 					register = true;
 				}
 				else
 				{
-					string text3 = printerName;
+					string portKeyName = printerName;
 					printerName = printerName.Replace("\\", "~5C");
 					printerName = printerName.Replace("%", "~25");
 					printerName = printerName.Replace("/", "~2F");
@@ -322,49 +322,49 @@ namespace SMCSMicroReceipt
 					printerName = printerName.Replace("\"", "~22");
 					printerName = printerName.Replace("<", "~3C");
 					printerName = printerName.Replace(">", "~3E");
-					string text4 = Environment.GetEnvironmentVariable("ProgramData") + "\\DRAVANIX\\PrinterInfo\\" + printerName;
+					string printerInfoPath = Environment.GetEnvironmentVariable("ProgramData") + "\\DRAVANIX\\PrinterInfo\\" + printerName;
 					active = false;
 					register = false;
-					if (Directory.Exists(text4))
+					if (Directory.Exists(printerInfoPath))
 					{
-						string text5 = this.PortNumber(text3);
+						string portName = this.PortNumber(portKeyName);
 						// "~21" is the same encoding for "!", giving a file named like
 						// <encodedName>!<PortName> next to the folder.
-						xmlpath = text4 + "~21" + text5;
-						backupPath = text4 + "~21" + text5;
-						if (File.Exists(xmlpath))
+						xmlPath = printerInfoPath + "~21" + portName;
+						backupPath = printerInfoPath + "~21" + portName;
+						if (File.Exists(xmlPath))
 						{
-							if (this.XMLCheck(xmlpath))
+							if (this.XMLCheck(xmlPath))
 							{
-								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+								result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 							}
 							else
 							{
-								smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+								result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 							}
 						}
 						else
 						{
-							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+							result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 						}
 					}
 					else
 					{
-						xmlpath = "";
+						xmlPath = "";
 						backupPath = "";
-						smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+						result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 					}
 				}
 			}
 			else
 			{
-				xmlpath = "";
+				xmlPath = "";
 				backupPath = "";
 				active = false;
 				register = false;
-				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
+				result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.PRINTER_NAME_NOT_FOUND;
 			}
-			return smcsmicroReceiptResult;
+			return result;
 		}
 
 		private bool NormalPrinterCheck(string printerName)
@@ -373,9 +373,9 @@ namespace SMCSMicroReceipt
 			try
 			{
 				// Ordinal comparison means the name must match exactly, including letter case.
-				foreach (string b in PrinterSettings.InstalledPrinters)
+				foreach (string installedPrinter in PrinterSettings.InstalledPrinters)
 				{
-					if (b.Equals(printerName, StringComparison.Ordinal))
+					if (installedPrinter.Equals(printerName, StringComparison.Ordinal))
 					{
 						result = true;
 						break;
@@ -438,22 +438,22 @@ namespace SMCSMicroReceipt
 		/// child has non-empty text. Load throws on a missing or bad file, which the public callers
 		/// catch.
 		/// </summary>
-		private bool XMLCheck(string xmlpath)
+		private bool XMLCheck(string xmlPath)
 		{
 			bool result = false;
 			XmlDocument xmlDocument = new XmlDocument();
 			xmlDocument.XmlResolver = null;
-			xmlDocument.Load(xmlpath);
-			XmlNode xmlNode = xmlDocument.SelectSingleNode("smcsmr");
-			if (xmlNode != null)
+			xmlDocument.Load(xmlPath);
+			XmlNode root = xmlDocument.SelectSingleNode("smcsmr");
+			if (root != null)
 			{
-				foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
+				foreach (XmlNode item in root.ChildNodes)
 				{
-					foreach (XmlNode xmlNode3 in xmlNode2.Attributes)
+					foreach (XmlNode attribute in item.Attributes)
 					{
-						if (xmlNode3.InnerText == "name")
+						if (attribute.InnerText == "name")
 						{
-							if (xmlNode2.InnerText.Length != 0)
+							if (item.InnerText.Length != 0)
 							{
 								result = true;
 							}
@@ -465,42 +465,42 @@ namespace SMCSMicroReceipt
 		}
 
 		/// <summary>
-		/// Sets the text of every child of smcsmr that carries an attribute valued as `arrtibute`,
+		/// Sets the text of every child of smcsmr that carries an attribute valued as `attributeValue`,
 		/// and saves only when at least one was found, so a miss leaves the file untouched.
 		/// </summary>
-		private SMCSMicroReceiptSetting.SMCSMicroReceiptResult UpdateXML(string xmlpath, string arrtibute, string value)
+		private SMCSMicroReceiptSetting.SMCSMicroReceiptResult UpdateXML(string xmlPath, string attributeValue, string value)
 		{
-			SMCSMicroReceiptSetting.SMCSMicroReceiptResult smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
+			SMCSMicroReceiptSetting.SMCSMicroReceiptResult result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.MICRORECEIPT_PARMETER_NOT_FOUND;
 			XmlDocument xmlDocument = new XmlDocument();
 			xmlDocument.XmlResolver = null;
-			xmlDocument.Load(xmlpath);
-			XmlNode xmlNode = xmlDocument.SelectSingleNode("smcsmr");
-			if (xmlNode == null)
+			xmlDocument.Load(xmlPath);
+			XmlNode root = xmlDocument.SelectSingleNode("smcsmr");
+			if (root == null)
 			{
-				smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
+				result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SMCS_NOT_REGISTERED;
 			}
 			else
 			{
-				foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
+				foreach (XmlNode item in root.ChildNodes)
 				{
-					foreach (XmlNode xmlNode3 in xmlNode2.Attributes)
+					foreach (XmlNode attribute in item.Attributes)
 					{
-						if (xmlNode3.InnerText == arrtibute)
+						if (attribute.InnerText == attributeValue)
 						{
-							xmlNode2.InnerText = value;
-							smcsmicroReceiptResult = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
+							item.InnerText = value;
+							result = SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS;
 						}
 					}
 				}
-				if (smcsmicroReceiptResult == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
+				if (result == SMCSMicroReceiptSetting.SMCSMicroReceiptResult.SUCCESS)
 				{
-					xmlDocument.Save(xmlpath);
+					xmlDocument.Save(xmlPath);
 				}
 			}
-			return smcsmicroReceiptResult;
+			return result;
 		}
 
-		private string Analysis(string xmlPath, string arrtibute)
+		private string Analysis(string xmlPath, string itemPath)
 		{
 			string result = null;
 			try
@@ -508,7 +508,7 @@ namespace SMCSMicroReceipt
 				using (XmlTextReader xmlTextReader = new XmlTextReader(xmlPath))
 				{
 					xmlTextReader.XmlResolver = null;
-					result = this.XmlAnalysis(xmlTextReader, "", arrtibute);
+					result = this.XmlAnalysis(xmlTextReader, "", itemPath);
 				}
 			}
 			catch
@@ -523,7 +523,7 @@ namespace SMCSMicroReceipt
 		/// case-insensitive, and the element's text is returned. Returning on EndElement makes each
 		/// recursion level cover one element's children; an empty element has none, so it is not entered.
 		/// </summary>
-		private string XmlAnalysis(XmlTextReader xml, string path, string arrtibute)
+		private string XmlAnalysis(XmlTextReader xml, string path, string itemPath)
 		{
 			while (xml.Read())
 			{
@@ -536,17 +536,17 @@ namespace SMCSMicroReceipt
 							xml.MoveToAttribute(i);
 							// xml.Read() runs only after the name matches, moving from the
 							// attribute to the element's first child, whose Value is the text.
-							if (xml.Name.ToLower() == "name" && (path + xml.Value).ToLower() == arrtibute.ToLower() && xml.Read())
+							if (xml.Name.ToLower() == "name" && (path + xml.Value).ToLower() == itemPath.ToLower() && xml.Read())
 							{
 								return xml.Value;
 							}
 						}
 						xml.MoveToElement();
 					}
-					string text = xml.IsEmptyElement ? null : this.XmlAnalysis(xml, path + xml.LocalName + "/", arrtibute);
-					if (text != null)
+					string found = xml.IsEmptyElement ? null : this.XmlAnalysis(xml, path + xml.LocalName + "/", itemPath);
+					if (found != null)
 					{
-						return text;
+						return found;
 					}
 				}
 				else
@@ -584,49 +584,49 @@ namespace SMCSMicroReceipt
 		/// </summary>
 		private string GetProductPath(string printerName, string filename, string driverName)
 		{
-			string text = "";
-			string text2 = "";
-			uint num = 0U;
+			string libraryPath = "";
+			string productPath = "";
+			uint length = 0U;
 			try
 			{
 				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DRAVANIX\\SMCSMicroReceipt\\Environment"))
 				{
-					text = (string)registryKey.GetValue("Path");
+					libraryPath = (string)registryKey.GetValue("Path");
 				}
-				text += filename;
-				IntPtr intPtr = SMCSMicroReceiptSetting.LoadLibraryA(text);
-				IntPtr procAddress = SMCSMicroReceiptSetting.GetProcAddress(intPtr, "PathInfo");
+				libraryPath += filename;
+				IntPtr module = SMCSMicroReceiptSetting.LoadLibraryA(libraryPath);
+				IntPtr procAddress = SMCSMicroReceiptSetting.GetProcAddress(module, "PathInfo");
 				SMCSMicroReceiptSetting.PathInfoDelegate pathInfo = (SMCSMicroReceiptSetting.PathInfoDelegate)Marshal.GetDelegateForFunctionPointer(procAddress, typeof(SMCSMicroReceiptSetting.PathInfoDelegate));
 				// Called twice in the usual way: first with no buffer to learn the required
 				// length, then with a buffer of that size. The length includes the terminator,
-				// hence Length = num - 1.
-				pathInfo(printerName, null, 0U, out num);
+				// hence Length = length - 1.
+				pathInfo(printerName, null, 0U, out length);
 				StringBuilder stringBuilder = new StringBuilder();
-				stringBuilder.Capacity = (int)num;
-				stringBuilder.Length = (int)num - 1;
-				pathInfo(printerName, stringBuilder, num, out num);
-				text2 = stringBuilder.ToString();
-				SMCSMicroReceiptSetting.FreeLibrary(intPtr);
+				stringBuilder.Capacity = (int)length;
+				stringBuilder.Length = (int)length - 1;
+				pathInfo(printerName, stringBuilder, length, out length);
+				productPath = stringBuilder.ToString();
+				SMCSMicroReceiptSetting.FreeLibrary(module);
 			}
 			catch
 			{
 			}
-			return text2;
+			return productPath;
 		}
 
 		private bool LegacyPrinterCheck(string printerName)
 		{
 			bool result = false;
 			// USB Monitor ports are tried first and Local Port second.
-			RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
-			if (registryKey2 == null)
+			RegistryKey portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
+			if (portKey == null)
 			{
-				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
+				portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
 			}
-			if (registryKey2 != null)
+			if (portKey != null)
 			{
-				string text = (string)registryKey2.GetValue("PortNumber");
-				registryKey2.Close();
+				string portNumber = (string)portKey.GetValue("PortNumber");
+				portKey.Close();
 				result = true;
 			}
 			return result;
@@ -635,16 +635,16 @@ namespace SMCSMicroReceipt
 		private bool LegacyActiveCheck(string printerName)
 		{
 			bool result = false;
-			RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
-			if (registryKey2 == null)
+			RegistryKey portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
+			if (portKey == null)
 			{
-				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
+				portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
 			}
-			if (registryKey2 != null)
+			if (portKey != null)
 			{
-				string text = (string)registryKey2.GetValue("PortNumber");
-				registryKey2.Close();
-				if (text.StartsWith("SMCS_"))
+				string portNumber = (string)portKey.GetValue("PortNumber");
+				portKey.Close();
+				if (portNumber.StartsWith("SMCS_"))
 				{
 					result = true;
 				}
@@ -655,15 +655,15 @@ namespace SMCSMicroReceipt
 		private string PortNumber(string printerName)
 		{
 			string result = "";
-			RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
-			if (registryKey2 == null)
+			RegistryKey portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
+			if (portKey == null)
 			{
-				registryKey2 = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
+				portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Local Port\\Ports\\" + printerName);
 			}
-			if (registryKey2 != null)
+			if (portKey != null)
 			{
-				result = (string)registryKey2.GetValue("PortName");
-				registryKey2.Close();
+				result = (string)portKey.GetValue("PortName");
+				portKey.Close();
 			}
 			return result;
 		}
@@ -690,7 +690,7 @@ namespace SMCSMicroReceipt
 			{
 				throw new Win32Exception(Marshal.GetLastWin32Error());
 			}
-			IntPtr intPtr = IntPtr.Zero;
+			IntPtr buffer = IntPtr.Zero;
 			try
 			{
 				int cbBuf;
@@ -699,13 +699,13 @@ namespace SMCSMicroReceipt
 				SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, IntPtr.Zero, 0, out cbBuf);
 				if (cbBuf > 0)
 				{
-					intPtr = Marshal.AllocHGlobal(cbBuf);
-					int num2;
-					if (!SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, intPtr, cbBuf, out num2))
+					buffer = Marshal.AllocHGlobal(cbBuf);
+					int cbNeeded;
+					if (!SMCSMicroReceiptSetting.GetPrinterW(hPrinter, 2, buffer, cbBuf, out cbNeeded))
 					{
 						throw new Win32Exception(Marshal.GetLastWin32Error());
 					}
-					return (SMCSMicroReceiptSetting.PRINTER_INFO_2)Marshal.PtrToStructure(intPtr, typeof(SMCSMicroReceiptSetting.PRINTER_INFO_2));
+					return (SMCSMicroReceiptSetting.PRINTER_INFO_2)Marshal.PtrToStructure(buffer, typeof(SMCSMicroReceiptSetting.PRINTER_INFO_2));
 				}
 				throw new Exception("GetPrinterW failed.");
 			}
@@ -714,7 +714,7 @@ namespace SMCSMicroReceipt
 				SMCSMicroReceiptSetting.ClosePrinter(hPrinter);
 				// FreeHGlobal on IntPtr.Zero is a no-op, so this is fine when allocation never
 				// happened.
-				Marshal.FreeHGlobal(intPtr);
+				Marshal.FreeHGlobal(buffer);
 			}
 		}
 
