@@ -327,7 +327,7 @@ namespace SMCSMicroReceipt
 					register = false;
 					if (Directory.Exists(printerInfoPath))
 					{
-						string portName = this.PortNumber(portKeyName);
+						string portName = this.PortName(portKeyName);
 						// "~21" is the same encoding for "!", giving a file named like
 						// <encodedName>!<PortName> next to the folder.
 						xmlPath = printerInfoPath + "~21" + portName;
@@ -652,7 +652,7 @@ namespace SMCSMicroReceipt
 			return result;
 		}
 
-		private string PortNumber(string printerName)
+		private string PortName(string printerName)
 		{
 			string result = "";
 			RegistryKey portKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\USB Monitor\\Ports\\" + printerName);
